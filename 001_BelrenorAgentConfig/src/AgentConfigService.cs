@@ -168,7 +168,7 @@ public sealed class AgentConfigService
                 using var document = JsonDocument.Parse(File.ReadAllText(AppSettingsPath));
                 if (document.RootElement.TryGetProperty("RemoteSession", out var remoteSession) &&
                     remoteSession.TryGetProperty("ListenPort", out var listenPort) &&
-                    listenPort.TryGetInt32(out var port))
+                    listenPort.ValueKind == JsonValueKind.Number && listenPort.TryGetInt32(out var port))
                 {
                     return port;
                 }
