@@ -50,10 +50,11 @@ public sealed class AgentConfigService
 
     /// <summary>
     /// Returns defaults (disabled, empty record, input allowed, empty list) when the file is
-    /// missing, unreadable or not valid JSON, or holds the literal null. Other exception types
-    /// propagate to the caller.
+    /// missing, unreadable or not valid JSON, or holds the literal null. With
+    /// <paramref name="forUpdate"/>, an unreadable file throws instead, so that a setter does not
+    /// save defaults over it. Other exception types propagate to the caller.
     /// </summary>
-    public DirectAccessSettings LoadDirectAccess()
+    public DirectAccessSettings LoadDirectAccess(bool forUpdate = false)
     {
         try
         {
@@ -66,7 +67,7 @@ public sealed class AgentConfigService
                 }
             }
         }
-        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is JsonException || (!forUpdate && exception is IOException or UnauthorizedAccessException))
         {
         }
 
@@ -75,11 +76,11 @@ public sealed class AgentConfigService
 
     /// <summary>
     /// Each setter reloads the file and changes only its own fields, so the other settings survive
-    /// the save.
+    /// the save. A file that cannot be read makes the setter throw and stays as it was.
     /// </summary>
     public void SetPassword(string password, bool allowInput)
     {
-        var settings = LoadDirectAccess();
+        var settings = LoadDirectAccess(forUpdate: true);
         settings.Enabled = true;
         settings.PasswordRecord = DirectAccessAuth.CreatePasswordRecord(password);
         settings.AllowInput = allowInput;
@@ -88,14 +89,14 @@ public sealed class AgentConfigService
 
     public void Disable()
     {
-        var settings = LoadDirectAccess();
+        var settings = LoadDirectAccess(forUpdate: true);
         settings.Enabled = false;
         Save(settings);
     }
 
     public void SetAllowedIps(IEnumerable<string> ips)
     {
-        var settings = LoadDirectAccess();
+        var settings = LoadDirectAccess(forUpdate: true);
         settings.AllowedViewerIps = ips.Select(static x => x.Trim()).Where(static x => x.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         Save(settings);
     }

@@ -85,6 +85,19 @@ public sealed class AgentConfigServiceTests : IDisposable
         Assert.Equal(record, settings.PasswordRecord);
     }
 
+    [Fact]
+    public void SetPassword_WhileTheFileCannotBeRead_FailsAndKeepsStoredSettings()
+    {
+        _service.SetAllowedIps(["10.0.0.1"]);
+
+        using (new FileStream(DirectAccessPath, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.ThrowsAny<IOException>(() => _service.SetPassword(Password, allowInput: true));
+        }
+
+        Assert.Equal(["10.0.0.1"], _service.LoadDirectAccess().AllowedViewerIps);
+    }
+
     [Theory]
     [InlineData("192.168.1.10", true)]
     [InlineData("::1", true)]
