@@ -119,7 +119,10 @@ public partial class MainWindow : Window
 
         _allowedIps.Add(value);
         IpInput.Clear();
-        SaveAllowedIps($"Added {value}. Only listed addresses can connect now.");
+        if (!SaveAllowedIps($"Added {value}. Only listed addresses can connect now."))
+        {
+            _allowedIps.Remove(value);
+        }
     }
 
     private void RemoveIp_Click(object sender, RoutedEventArgs e)
@@ -127,12 +130,19 @@ public partial class MainWindow : Window
         // Tag is bound to the item string. Remove deletes the first entry equal to it.
         if (sender is FrameworkElement { Tag: string value })
         {
+            var index = _allowedIps.IndexOf(value);
             _allowedIps.Remove(value);
-            SaveAllowedIps(_allowedIps.Count == 0 ? "Removed. Any IP can connect again." : $"Removed {value}.");
+            if (!SaveAllowedIps(_allowedIps.Count == 0 ? "Removed. Any IP can connect again." : $"Removed {value}."))
+            {
+                _allowedIps.Insert(index, value);
+            }
         }
     }
 
-    private void SaveAllowedIps(string message)
+    /// <summary>
+    /// Returns false when the save fails, so the caller puts the displayed list back as stored.
+    /// </summary>
+    private bool SaveAllowedIps(string message)
     {
         try
         {
@@ -141,10 +151,12 @@ public partial class MainWindow : Window
             // may connect.
             AnyIpNote.Visibility = _allowedIps.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             ShowMessage(message, isError: false);
+            return true;
         }
         catch (Exception exception)
         {
             ShowMessage($"Could not save the IP list: {exception.Message}", isError: true);
+            return false;
         }
     }
 
